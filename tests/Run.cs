@@ -76,6 +76,14 @@ namespace Jalvovio.ShopService.Tests
             return text;
         }
 
+        // The app's first line can reach the log before "app started" does, and a stop asked for
+        // before the supervisor logs that the app started finds no app to stop.
+        public static string WaitForStart(string dir, string appLine)
+        {
+            WaitForLog(dir, appLine);
+            return WaitForLog(dir, "app started, process");
+        }
+
         static bool InOrder(string text, string[] lines)
         {
             int at = 0;

@@ -12,7 +12,7 @@ namespace Jalvovio.ShopService.Tests
             string dir = Run.TempDir();
             string conf = Run.Conf(dir, "appExe=" + Path.Combine(Run.Stubs(), "shop-server"), "arg=--service-data=" + dir);
             Process host = Run.Start("mono-service", "--debug", "-l:" + Path.Combine(dir, "lock"), Run.Exe, "run", "--config=" + conf);
-            string log = Run.WaitForLog(dir, "app started, process", "app: shop server stand-in up");
+            string log = Run.WaitForStart(dir, "app: shop server stand-in up");
             host.Kill();
             Run.Ended(host);
             Assert.True(Run.Gone(Run.AppPid(log)));

@@ -13,11 +13,11 @@ namespace Jalvovio.ShopService.Tests
             string dir = Run.TempDir();
             Process p = Run.Mono("console", "--config=" + Run.Conf(dir,
                 "appExe=" + Path.Combine(Run.Stubs(), "shop-server"), "arg=--agent", "arg=--shop-service", "arg=--service-data=" + dir));
-            Run.WaitForLog(dir, "app: shop server stand-in up: --agent --shop-service --service-data=" + dir);
+            Run.WaitForStart(dir, "app: shop server stand-in up: --agent --shop-service --service-data=" + dir);
             p.StandardInput.WriteLine("quit");
             Assert.Equal(0, Run.Ended(p));
-            Run.WaitForLog(dir, "app started, process", "app: shop server stand-in up", "asking the app to stop",
-                "app: read: stop", "the app stopped");
+            // The app's last lines can reach the log after its exit, or not at all once console ends.
+            Run.WaitForLog(dir, "app: shop server stand-in up", "asking the app to stop", "the app stopped");
         }
 
         [Fact]
@@ -37,12 +37,12 @@ namespace Jalvovio.ShopService.Tests
         {
             string dir = Run.TempDir();
             Process p = Run.Mono("console", "--config=" + Run.Conf(dir, "appExe=/bin/sh", "arg=-c",
-                "arg=echo up; until [ -e " + dir + "/stop-requested ]; do sleep 0.1; done; echo stop file seen",
+                "arg=echo up; until [ -e " + dir + "/stop-requested ]; do sleep 0.1; done",
                 "stopWaitMs=30000"));
-            Run.WaitForLog(dir, "app: up");
+            Run.WaitForStart(dir, "app: up");
             p.StandardInput.WriteLine("quit");
             Assert.Equal(0, Run.Ended(p));
-            Run.WaitForLog(dir, "asking the app to stop", "app: stop file seen", "the app stopped");
+            Run.WaitForLog(dir, "asking the app to stop", "the app stopped");
         }
 
         [Fact]
@@ -51,7 +51,7 @@ namespace Jalvovio.ShopService.Tests
             string dir = Run.TempDir();
             Process p = Run.Mono("console", "--config=" + Run.Conf(dir,
                 "appExe=/bin/sh", "arg=-c", "arg=sleep 1000 & echo child $!; wait", "stopWaitMs=300"));
-            string log = Run.WaitForLog(dir, "app: child ");
+            string log = Run.WaitForStart(dir, "app: child ");
             int child = int.Parse(log.Substring(log.IndexOf("app: child ") + 11).Split('\n')[0].Trim());
             p.StandardInput.WriteLine("quit");
             Assert.Equal(0, Run.Ended(p));
