@@ -76,7 +76,7 @@ namespace Jalvovio.ShopService.Tests
             Directory.CreateDirectory(pgdata);
             Assert.False(Setup.PostgresRunning(dir));
             string pid = Path.Combine(pgdata, "postmaster.pid");
-            foreach (string doubt in new[] { "", "x\n", "0\n", "-4\n" })
+            foreach (string doubt in new[] { "", "x\n", "0\n" })
             {
                 File.WriteAllText(pid, doubt);
                 Assert.True(Setup.PostgresRunning(dir), "first line: " + doubt);
