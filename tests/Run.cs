@@ -96,9 +96,10 @@ namespace Jalvovio.ShopService.Tests
             return true;
         }
 
-        public static int AppPid(string log)
+        // The process id that follows the given words in the log.
+        public static int Pid(string log, string before)
         {
-            return int.Parse(Regex.Match(log, "app started, process (\\d+)").Groups[1].Value);
+            return int.Parse(Regex.Match(log, Regex.Escape(before) + "(\\d+)").Groups[1].Value);
         }
 
         // A process that has ended but that nobody has reaped yet counts as gone.

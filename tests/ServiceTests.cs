@@ -15,7 +15,7 @@ namespace Jalvovio.ShopService.Tests
             string log = Run.WaitForStart(dir, "app: shop server stand-in up");
             host.Kill();
             Run.Ended(host);
-            Assert.True(Run.Gone(Run.AppPid(log)));
+            Assert.True(Run.Gone(Run.Pid(log, "app started, process ")));
         }
     }
 }

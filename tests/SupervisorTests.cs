@@ -52,11 +52,11 @@ namespace Jalvovio.ShopService.Tests
             Process p = Run.Mono("console", "--config=" + Run.Conf(dir,
                 "appExe=/bin/sh", "arg=-c", "arg=sleep 1000 & echo child $!; wait", "stopWaitMs=300"));
             string log = Run.WaitForStart(dir, "app: child ");
-            int child = int.Parse(log.Substring(log.IndexOf("app: child ") + 11).Split('\n')[0].Trim());
+            int child = Run.Pid(log, "app: child ");
             p.StandardInput.WriteLine("quit");
             Assert.Equal(0, Run.Ended(p));
             log = Run.WaitForLog(dir, "asking the app to stop", "the app did not stop in time; ending its process tree");
-            Assert.True(Run.Gone(Run.AppPid(log)));
+            Assert.True(Run.Gone(Run.Pid(log, "app started, process ")));
             Assert.True(Run.Gone(child));
         }
 
