@@ -198,9 +198,9 @@ namespace Jalvovio.ShopService {
             }
             // Data is handed back only when it was asked for and the service has a data folder.
             bool handData = takeBackData && Directory.Exists(d.Data);
-            // The database shuts down a moment after the service; its folder is only copied once it
-            // has gone.
-            if (handData && !WaitPostgresGone(d.Data, TimeSpan.FromSeconds(60))) {
+            // The database shuts down a moment after the service; its folder is only copied or
+            // moved aside once it has gone.
+            if (Directory.Exists(d.Data) && !WaitPostgresGone(d.Data, TimeSpan.FromSeconds(60))) {
                 DeleteOwnFile(d.HandBackWanted);
                 Run(Sc(), "start", "JalvovioShopServer");
                 return 34;
