@@ -200,7 +200,7 @@ namespace Jalvovio.ShopService {
             bool handData = takeBackData && Directory.Exists(d.Data);
             // The database shuts down a moment after the service; its folder is only copied or
             // moved aside once it has gone.
-            if (Directory.Exists(d.Data) && !WaitPostgresGone(d.Data, TimeSpan.FromSeconds(60))) {
+            if (!WaitPostgresGone(d.Data, TimeSpan.FromSeconds(60))) {
                 DeleteOwnFile(d.HandBackWanted);
                 Run(Sc(), "start", "JalvovioShopServer");
                 return 34;
