@@ -25,7 +25,7 @@ namespace Jalvovio.ShopService
                 {
                     case "run":
                         ServiceBase.Run(new ShopService(HostConfig.Load(ConfigPath(opts))));
-                        return 0;
+                        return Exit.Ok;
                     case "console":
                         return RunConsole(HostConfig.Load(ConfigPath(opts)));
                     case "install":
@@ -37,7 +37,7 @@ namespace Jalvovio.ShopService
                             "jalvovio-shop-service run | console [--config=<file>] | " +
                             "install --app-exe= --handover= [--data-root=] | " +
                             "uninstall --handback-to= [--data-root=]");
-                        return 2;
+                        return Exit.Usage;
                 }
             }
             catch (Exception e)
@@ -45,7 +45,7 @@ namespace Jalvovio.ShopService
                 Console.Error.WriteLine(e.ToString());
                 // Any unhandled failure, including a bad or missing config, ends with exit code
                 // 70; a usage error ends with 2.
-                return 70;
+                return Exit.Other;
             }
         }
 
@@ -93,7 +93,7 @@ namespace Jalvovio.ShopService
                 if (line.Trim() == "quit") break;
             }
             supervisor.Stop();
-            return 0;
+            return Exit.Ok;
         }
     }
 

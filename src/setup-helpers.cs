@@ -25,7 +25,7 @@ namespace Jalvovio.ShopService {
     static extern uint GetFinalPathNameByHandleW(SafeFileHandle handle, StringBuilder path, uint size, uint flags);
 
     static Dirs ServiceDirs() {
-        return new Dirs(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "JalvoVio Shop Service"));
+        return new Dirs(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Program.Folder));
     }
 
     static bool IsAdmin() {
@@ -106,7 +106,7 @@ namespace Jalvovio.ShopService {
         Directory.CreateDirectory(dirs.Root, Security(true));
         // A folder the create did not take over, because it already existed or turned into a link,
         // stops the install.
-        if (IsLink(dirs.Root) || !OwnedByAdmins(dirs.Root)) throw new SetupError(15, "the service folder is not safe");
+        if (IsLink(dirs.Root) || !OwnedByAdmins(dirs.Root)) throw new SetupError(Exit.NotSafe, "the service folder is not safe");
         // The rights are set again because creating does not change a folder that was already
         // there.
         Directory.SetAccessControl(dirs.Root, Security(true));

@@ -37,7 +37,7 @@ namespace Jalvovio.ShopService {
 
         static bool ServiceExists() {
             foreach (ServiceController s in ServiceController.GetServices())
-                if (string.Equals(s.ServiceName, "JalvovioShopServer", StringComparison.OrdinalIgnoreCase)) return true;
+                if (string.Equals(s.ServiceName, Program.ServiceName, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
 
@@ -45,25 +45,25 @@ namespace Jalvovio.ShopService {
             // Exit codes: 5 not an administrator, 10 app not installed under Program Files, 11
             // service already exists, 13 bad hand-over folder, 15 bad data path, 34 database
             // running, 12 leftover database in the way.
-            if (!IsAdmin()) return 5;
+            if (!IsAdmin()) return Exit.NotAdmin;
             string app = Opt(opts, "app-exe");
             string handover = Opt(opts, "handover");
             string data = Opt(opts, "data-root");
-            if (!IsMachineWide(app)) return 10;
-            if (ServiceExists()) return 11;
+            if (!IsMachineWide(app)) return Exit.BadApp;
+            if (ServiceExists()) return Exit.Already;
             if (!IsPlainDrivePath(handover) || !Directory.Exists(handover)
                 || !File.Exists(Path.Combine(handover, "state.json"))
-                || !NoLinksAlong(handover)) return 13;
+                || !NoLinksAlong(handover)) return Exit.NoHandOver;
             bool adopt = data != null && data.Length > 0;
             if (adopt) {
-                if (!IsPlainDrivePath(data) || !NoLinksAlong(data)) return 15;
+                if (!IsPlainDrivePath(data) || !NoLinksAlong(data)) return Exit.NotSafe;
             }
             // A database that is still running is not copied, since the copy would go across files
             // still being written; the whole install is turned away instead.
             adopt = adopt && Directory.Exists(data);
             // A given data folder that does not exist is not an error; the install just starts
             // with an empty database.
-            if (adopt && PostgresRunning(data)) return 34;
+            if (adopt && PostgresRunning(data)) return Exit.DbRunning;
 
             Dirs d = ServiceDirs();
             bool createdService = false;
@@ -71,7 +71,7 @@ namespace Jalvovio.ShopService {
                 PrepareRoot(d);
                 // A database left by an earlier service is set aside rather than laid over; one still
                 // running, or one that cannot be moved, turns the install away.
-                if (PostgresRunning(d.Data)) return 12;
+                if (PostgresRunning(d.Data)) return Exit.DataThere;
                 // The data folder and the app folder get the same stamp, so a set-aside pair can
                 // be matched up.
                 try {
@@ -82,8 +82,8 @@ namespace Jalvovio.ShopService {
                         string set = SetAsideLeftData(d.App, stamp);
                         if (set != null) Console.Error.WriteLine("its app folder was set aside: " + set);
                     }
-                } catch (IOException) { return 12; }
-                catch (UnauthorizedAccessException) { return 12; }
+                } catch (IOException) { return Exit.DataThere; }
+                catch (UnauthorizedAccessException) { return Exit.DataThere; }
                 DeleteOwn(d.HandOver);
                 DeleteOwn(d.App);
                 string selfFile = Process.GetCurrentProcess().MainModule.FileName;
@@ -98,8 +98,8 @@ namespace Jalvovio.ShopService {
                     // Runs only after everything is copied, so every copied item ends up with the
                     // service folder's rights instead of the ones it was copied with.
                     OwnTree(d.Service);
-                } catch (IOException) { DeleteOwn(d.HandOver); DeleteOwn(d.Data); return 21; }
-                catch (UnauthorizedAccessException) { DeleteOwn(d.HandOver); DeleteOwn(d.Data); return 21; }
+                } catch (IOException) { DeleteOwn(d.HandOver); DeleteOwn(d.Data); return Exit.CopyFailed; }
+                catch (UnauthorizedAccessException) { DeleteOwn(d.HandOver); DeleteOwn(d.Data); return Exit.CopyFailed; }
                 var conf = new StringBuilder();
                 conf.AppendLine("# Written by jalvovio-shop-service install. Only SYSTEM and Administrators can change this folder.");
                 conf.AppendLine("appExe=" + Path.GetFullPath(app));
@@ -113,28 +113,28 @@ namespace Jalvovio.ShopService {
                 conf.AppendLine("stopFile=" + d.StopFile);
                 File.WriteAllText(d.Conf, conf.ToString(), new UTF8Encoding(false));
                 File.WriteAllText(d.Mark,
-                    "{\"service\":\"JalvovioShopServer\",\"door\":" + 28471 + ",\"installedAt\":\"" + DateTime.UtcNow.ToString("o") + "\"}",
+                    "{\"service\":\"" + Program.ServiceName + "\",\"door\":" + Program.Door + ",\"installedAt\":\"" + DateTime.UtcNow.ToString("o") + "\"}",
                     new UTF8Encoding(false));
                 // The path is quoted so that a space in it cannot split the service command.
                 string bin = Quoting.Quote(exe) + " run";
-                if (Run(Sc(), "create", "JalvovioShopServer",
+                if (Run(Sc(), "create", Program.ServiceName,
                     "binPath=", bin, "start=", "delayed-auto",
-                    "obj=", "LocalSystem", "DisplayName=", "JalvoVio shop server") != 0) throw new SetupError(20, "sc create failed");
+                    "obj=", "LocalSystem", "DisplayName=", "JalvoVio shop server") != 0) throw new SetupError(Exit.ScFailed, "sc create failed");
                 // Set only once the service exists, so a rollback deletes a service only when this
                 // install created it.
                 createdService = true;
-                Run(Sc(), "description", "JalvovioShopServer", "Runs this shop's JalvoVio server, so tills and tablets work with nobody signed in.");
+                Run(Sc(), "description", Program.ServiceName, "Runs this shop's JalvoVio server, so tills and tablets work with nobody signed in.");
                 // The failure counter is reset after a day, and each restart waits a minute.
-                Run(Sc(), "failure", "JalvovioShopServer", "reset=", "86400", "actions=", "restart/60000/restart/60000/restart/60000");
-                if (Run(Sc(), "start", "JalvovioShopServer") != 0) throw new SetupError(20, "sc start failed");
-                return 0;
+                Run(Sc(), "failure", Program.ServiceName, "reset=", "86400", "actions=", "restart/60000/restart/60000/restart/60000");
+                if (Run(Sc(), "start", Program.ServiceName) != 0) throw new SetupError(Exit.ScFailed, "sc start failed");
+                return Exit.Ok;
             } catch (SetupError e) {
                 RollBack(d, createdService);
                 return e.Code;
             } catch (Exception e) {
                 Console.Error.WriteLine(e.ToString());
                 RollBack(d, createdService);
-                return 70;
+                return Exit.Other;
             }
         }
 
@@ -144,7 +144,7 @@ namespace Jalvovio.ShopService {
 
         static void RollBack(Dirs dirs, bool created) {
             // The service is deleted only after it has stopped, or after a minute has passed.
-            if (created) { Run(Sc(), "stop", "JalvovioShopServer"); WaitStopped(TimeSpan.FromSeconds(60)); Run(Sc(), "delete", "JalvovioShopServer"); }
+            if (created) { Run(Sc(), "stop", Program.ServiceName); WaitStopped(TimeSpan.FromSeconds(60)); Run(Sc(), "delete", Program.ServiceName); }
             DeleteOwnFile(dirs.Mark);
             DeleteOwnFile(dirs.Conf);
             DeleteOwn(dirs.HandOver); DeleteOwn(dirs.App); DeleteOwn(dirs.Data);
@@ -152,7 +152,7 @@ namespace Jalvovio.ShopService {
 
         static bool WaitStopped(TimeSpan wait) {
             try {
-                using (ServiceController sc = new ServiceController("JalvovioShopServer")) {
+                using (ServiceController sc = new ServiceController(Program.ServiceName)) {
                     sc.WaitForStatus(ServiceControllerStatus.Stopped, wait);
                     return true;
                 }
@@ -161,22 +161,22 @@ namespace Jalvovio.ShopService {
         }
 
         public static int Uninstall(Dictionary<string, string> opts) {
-            if (!IsAdmin()) return 5;
-            if (!ServiceExists()) return 14;
+            if (!IsAdmin()) return Exit.NotAdmin;
+            if (!ServiceExists()) return Exit.NotInstalled;
             string handBackTo = Opt(opts, "handback-to");
             string dataBackTo = Opt(opts, "data-root");
             // Exit codes: 14 no service, 15 bad path, 33 hand-back folder already there, 32 data
             // target already there or copy failed, 30 stop timed out, 31 no hand-back written.
             if (!IsPlainDrivePath(handBackTo) || !Directory.Exists(handBackTo)
-                || !NoLinksAlong(handBackTo)) return 15;
+                || !NoLinksAlong(handBackTo)) return Exit.NotSafe;
             string handBackTarget = Path.Combine(handBackTo, "shop-service-handback");
-            if (Directory.Exists(handBackTarget) || File.Exists(handBackTarget)) return 33;
+            if (Directory.Exists(handBackTarget) || File.Exists(handBackTarget)) return Exit.HandBackWaiting;
             bool takeBackData = dataBackTo != null && dataBackTo.Length > 0;
             if (takeBackData) {
-                if (!IsPlainDrivePath(dataBackTo) || !NoLinksAlong(dataBackTo)) return 15;
+                if (!IsPlainDrivePath(dataBackTo) || !NoLinksAlong(dataBackTo)) return Exit.NotSafe;
             }
             if (takeBackData) {
-                if (Directory.Exists(dataBackTo) || File.Exists(dataBackTo)) return 32;
+                if (Directory.Exists(dataBackTo) || File.Exists(dataBackTo)) return Exit.DataBack;
             }
 
             Dirs d = ServiceDirs();
@@ -186,15 +186,15 @@ namespace Jalvovio.ShopService {
             File.WriteAllText(d.HandBackWanted, "yes");
             // The server writes the hand-back as it stops; without it the service is started again
             // and nothing is removed.
-            Run(Sc(), "stop", "JalvovioShopServer");
+            Run(Sc(), "stop", Program.ServiceName);
             if (!WaitStopped(TimeSpan.FromSeconds(120))) {
                 DeleteOwnFile(d.HandBackWanted);
-                return 30;
+                return Exit.NotStopped;
             }
             if (!File.Exists(Path.Combine(d.HandBack, "state.json"))) {
                 DeleteOwnFile(d.HandBackWanted);
-                Run(Sc(), "start", "JalvovioShopServer");
-                return 31;
+                Run(Sc(), "start", Program.ServiceName);
+                return Exit.NoHandBack;
             }
             // Data is handed back only when it was asked for and the service has a data folder.
             bool handData = takeBackData && Directory.Exists(d.Data);
@@ -202,8 +202,8 @@ namespace Jalvovio.ShopService {
             // moved aside once it has gone.
             if (!WaitPostgresGone(d.Data, TimeSpan.FromSeconds(60))) {
                 DeleteOwnFile(d.HandBackWanted);
-                Run(Sc(), "start", "JalvovioShopServer");
-                return 34;
+                Run(Sc(), "start", Program.ServiceName);
+                return Exit.DbRunning;
             }
 
             // Puts the copy where asked, keeping the folder itself from being swapped, and takes it
@@ -233,12 +233,12 @@ namespace Jalvovio.ShopService {
                 if (heldData != null) RemoveMade(dataBackTo, heldData);
                 DeleteOwnFile(d.HandBackWanted);
                 DeleteOwn(d.HandBack);
-                Run(Sc(), "start", "JalvovioShopServer");
-                return 32;
+                Run(Sc(), "start", Program.ServiceName);
+                return Exit.DataBack;
             }
 
             // The service is deleted only after both copies are in place.
-            Run(Sc(), "delete", "JalvovioShopServer");
+            Run(Sc(), "delete", Program.ServiceName);
             DeleteOwnFile(d.Mark);
             DeleteOwnFile(d.HandBackWanted);
             DeleteOwnFile(d.Conf);
@@ -248,7 +248,7 @@ namespace Jalvovio.ShopService {
             // What the service kept is moved out of the way, never deleted.
             if (Directory.Exists(d.Data))
                 Directory.Move(d.Data, d.Data + ".returned-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
-            return 0;
+            return Exit.Ok;
         }
 
     }
