@@ -1,8 +1,5 @@
 using System.IO;
-using System.Security.AccessControl;
 using System.Security.Principal;
-using System.ServiceProcess;
-using Microsoft.Win32.SafeHandles;
 
 // The service's folder and its own rights.
 namespace Jalvovio.ShopService {

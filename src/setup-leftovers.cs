@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.ServiceProcess;
 
 // Setting aside what a removed service left, and telling whether the database still runs.
 namespace Jalvovio.ShopService {

@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
 

@@ -1,8 +1,3 @@
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.ServiceProcess;
-using Microsoft.Win32.SafeHandles;
-
 namespace Jalvovio.ShopService {
 	/// <summary>
 	/// Installs and removes the long-running server service as its own program: one in SYSTEM's
